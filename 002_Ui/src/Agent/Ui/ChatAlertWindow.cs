@@ -1,0 +1,4 @@
+internal sealed class ChatAlertWindow : Form
+{
+    protected override bool ShowWithoutActivation => true;
+}
