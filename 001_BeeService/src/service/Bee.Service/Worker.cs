@@ -3,6 +3,7 @@ using System.Buffers.Text;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -13,3 +14,117 @@ using ServiceController = System.ServiceProcess.ServiceController;
 using ServiceStartMode = System.ServiceProcess.ServiceStartMode;
 
 internal sealed record AgentConfiguration(string Endpoint, string CertificateSha256, string Token, string RustDeskId);
+
+internal sealed class HeartbeatWorker(IConfiguration configuration, ILogger<HeartbeatWorker> logger) : BackgroundService
+{
+    private static readonly string agentRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torrerix", "BeeLab", "Agent");
+    private readonly AgentConfiguration agent = configuration.GetSection("Agent").Get<AgentConfiguration>()!;
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(60));
+        do
+        {
+            await Beat(stoppingToken);
+        }
+        while (await timer.WaitForNextTickAsync(stoppingToken));
+    }
+
+    internal async Task Beat(CancellationToken token)
+    {
+        var data = new JsonObject
+        {
+            ["serialnumber"] = Machine("(Get-CimInstance Win32_BIOS).SerialNumber", () => File.ReadAllText("/sys/class/dmi/id/product_serial")),
+            ["model"] = Machine("(Get-CimInstance Win32_ComputerSystem).Model", () => File.ReadAllText("/sys/class/dmi/id/product_name")),
+            ["username"] = Machine("(Get-CimInstance Win32_ComputerSystem).UserName", () => Environment.UserName),
+            ["so"] = RuntimeInformation.OSDescription,
+            ["rustdesk_id"] = agent.RustDeskId,
+            ["connectivity"] = await Connectivity(token)
+        };
+        foreach (var (key, value) in await Location.Collect(NetworkIdentity(), token))
+        {
+            data[key] = value?.DeepClone();
+        }
+        var id = Guid.NewGuid().ToString();
+        var envelope = new JsonObject { ["id"] = id, ["collected_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["data"] = data };
+        Save(Path.Combine(agentRoot, "state", "machine.json"), envelope);
+        Save(Path.Combine(agentRoot, "queue", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + id + ".json"), envelope);
+    }
+
+    // The service runs as SYSTEM on Windows: the signed-in user comes from Win32_ComputerSystem too.
+    private static string? Machine(string windowsQuery, Func<string> elsewhere)
+    {
+        try
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                return Clean(elsewhere());
+            }
+            using var process = Process.Start(new ProcessStartInfo("powershell.exe", ["-NoProfile", "-Command", windowsQuery])
+            { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true })!;
+            var output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(10_000))
+            {
+                process.Kill();
+                return null;
+            }
+            return Clean(output.Result);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            return null;
+        }
+    }
+
+    private static string? Clean(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+
+    private async Task<JsonObject> Connectivity(CancellationToken token)
+    {
+        var connectivity = new JsonObject();
+        foreach (var key in new[] { "zabbix", "glpi", "hive", "google", "microsoft", "remote" })
+        {
+            var target = key != "hive" ? configuration["Connectivity:" + key]
+                : Uri.TryCreate(agent.Endpoint, UriKind.Absolute, out var endpoint) ? endpoint.Host : null;
+            if (!string.IsNullOrWhiteSpace(target))
+            {
+                connectivity[key] = await Check(target, token);
+            }
+        }
+        return connectivity;
+    }
+
+    private static async Task<JsonObject> Check(string target, CancellationToken token)
+    {
+        var result = new JsonObject
+        { ["checked_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["status"] = "unavailable", ["latency_ms"] = null, ["target"] = target, ["method"] = "icmp" };
+        try
+        {
+            using var ping = new Ping();
+            var reply = await ping.SendPingAsync(target, TimeSpan.FromSeconds(2), cancellationToken: token);
+            result["status"] = reply.Status == IPStatus.Success ? "online" : "no_reply";
+            result["latency_ms"] = reply.Status == IPStatus.Success ? reply.RoundtripTime : null;
+        }
+        catch (PingException exception) when (exception.InnerException is UnauthorizedAccessException or SocketException { SocketErrorCode: SocketError.AccessDenied })
+        {
+            result["status"] = "restricted";
+        }
+        catch (PingException)
+        {
+            // A name that does not resolve, or no route: the status stays "unavailable".
+        }
+        return result;
+    }
+
+    private static string NetworkIdentity() => string.Join(",", NetworkInterface.GetAllNetworkInterfaces()
+        .Where(item => item.OperationalStatus == OperationalStatus.Up)
+        .SelectMany(item => item.GetIPProperties().GatewayAddresses)
+        .Select(gateway => gateway.Address.ToString()));
+
+    // Written to .tmp, then moved, so that the agent never reads half a file.
+    private static void Save(string path, JsonNode node)
+    {
+        _ = Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path + ".tmp", node.ToJsonString());
+        File.Move(path + ".tmp", path, true);
+    }
+}
