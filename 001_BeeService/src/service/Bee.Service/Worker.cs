@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Text;
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -15,10 +16,27 @@ using ServiceStartMode = System.ServiceProcess.ServiceStartMode;
 
 internal sealed record AgentConfiguration(string Endpoint, string CertificateSha256, string Token, string RustDeskId);
 
-internal sealed class HeartbeatWorker(IConfiguration configuration, ILogger<HeartbeatWorker> logger) : BackgroundService
+internal sealed class HeartbeatWorker : BackgroundService
 {
     private static readonly string agentRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torrerix", "BeeLab", "Agent");
-    private readonly AgentConfiguration agent = configuration.GetSection("Agent").Get<AgentConfiguration>()!;
+    private readonly IConfiguration configuration;
+    private readonly ILogger<HeartbeatWorker> logger;
+    private readonly AgentConfiguration agent;
+    private readonly HttpClient client;
+
+    public HeartbeatWorker(IConfiguration configuration, ILogger<HeartbeatWorker> logger)
+    {
+        this.configuration = configuration;
+        this.logger = logger;
+        agent = configuration.GetSection("Agent").Get<AgentConfiguration>()!;
+        // The server is reached by address with a certificate of its own: its SHA-256 pin is the only check.
+        client = new HttpClient(new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
+                string.Equals(certificate?.GetCertHashString(HashAlgorithmName.SHA256), agent.CertificateSha256, StringComparison.OrdinalIgnoreCase)
+        }) { Timeout = TimeSpan.FromSeconds(30) };
+        client.DefaultRequestHeaders.Authorization = new("Bearer", agent.Token);
+    }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -49,6 +67,49 @@ internal sealed class HeartbeatWorker(IConfiguration configuration, ILogger<Hear
         var envelope = new JsonObject { ["id"] = id, ["collected_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["data"] = data };
         Save(Path.Combine(agentRoot, "state", "machine.json"), envelope);
         Save(Path.Combine(agentRoot, "queue", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + id + ".json"), envelope);
+        await Exchange(token);
+    }
+
+    // Sends the oldest queued collections and the agent's chat outbox; the answer is this device's whole conversation.
+    private async Task Exchange(CancellationToken token)
+    {
+        var queue = Files("queue").Order(StringComparer.Ordinal).Take(100).ToArray();
+        var outbox = Files(Path.Combine("session", "chat-outbox"));
+        try
+        {
+            var request = new JsonObject
+            {
+                ["device"] = Environment.MachineName,
+                ["collections"] = new JsonArray([.. queue.Select(path => JsonNode.Parse(File.ReadAllText(path)))]),
+                ["chat"] = new JsonArray([.. outbox.Select(path => JsonNode.Parse(File.ReadAllText(path)))])
+            };
+            using var response = await client.PostAsJsonAsync(agent.Endpoint, request, token);
+            _ = response.EnsureSuccessStatusCode();
+            var answer = await response.Content.ReadFromJsonAsync<JsonObject>(token);
+            Save(Path.Combine(agentRoot, "state", "chat.json"), new JsonObject
+            { ["synchronized_at"] = DateTimeOffset.UtcNow, ["messages"] = answer!["messages"]!.AsArray().DeepClone() });
+            foreach (var path in queue.Concat(outbox))
+            {
+                File.Delete(path);
+            }
+        }
+        catch (Exception exception) when (exception is HttpRequestException or JsonException or InvalidOperationException or NullReferenceException or IOException
+            || exception is OperationCanceledException && !token.IsCancellationRequested)
+        {
+            logger.LogWarning(exception, "Sync with the Torrerix server failed; queued files are kept");
+        }
+    }
+
+    private static string[] Files(string folder)
+    {
+        var directory = Path.Combine(agentRoot, folder);
+        return Directory.Exists(directory) ? Directory.GetFiles(directory, "*.json") : [];
+    }
+
+    public override void Dispose()
+    {
+        client.Dispose();
+        base.Dispose();
     }
 
     // The service runs as SYSTEM on Windows: the signed-in user comes from Win32_ComputerSystem too.
