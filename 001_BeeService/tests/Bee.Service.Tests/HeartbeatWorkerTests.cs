@@ -18,7 +18,10 @@ public sealed class HeartbeatWorkerTests(Hive hive) : IClassFixture<Hive>, IDisp
     {
         File.Delete(Path.Combine(agentRoot, "state", "machine.json"));
         File.Delete(chatFile);
-        File.Delete(outboxFile);
+        if (File.Exists(outboxFile))
+        {
+            File.Delete(outboxFile);
+        }
         foreach (var path in Queue().Except(queueBefore))
         {
             File.Delete(path);
@@ -50,6 +53,26 @@ public sealed class HeartbeatWorkerTests(Hive hive) : IClassFixture<Hive>, IDisp
         Assert.NotNull(connectivity["zabbix"]!["latency_ms"]);
         Assert.Equal("127.0.0.1", connectivity["hive"]!["target"]!.GetValue<string>());
         Assert.Equal("unavailable", connectivity["remote"]!["status"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task BeatThatCannotReplaceMachineStateStillQueuesTheCollection()
+    {
+        // A directory in its place makes the replace fail, as the agent holding machine.json open does on Windows.
+        var machineFile = Path.Combine(agentRoot, "state", "machine.json");
+        _ = Directory.CreateDirectory(machineFile);
+        using var worker = Worker(new() { ["Agent:Endpoint"] = "https://127.0.0.1:1/api/heartbeat" });
+        try
+        {
+            await worker.Beat(CancellationToken.None);
+        }
+        finally
+        {
+            Directory.Delete(machineFile);
+            File.Delete(machineFile + ".tmp");
+        }
+
+        Assert.Single(Queue().Except(queueBefore));
     }
 
     [Fact]

@@ -65,8 +65,16 @@ internal sealed class HeartbeatWorker : BackgroundService
         }
         var id = Guid.NewGuid().ToString();
         var envelope = new JsonObject { ["id"] = id, ["collected_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["data"] = data };
-        Save(Path.Combine(agentRoot, "state", "machine.json"), envelope);
-        Save(Path.Combine(agentRoot, "queue", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + id + ".json"), envelope);
+        try
+        {
+            // Queued first: the agent may hold machine.json open for a moment, and this beat is still sent.
+            Save(Path.Combine(agentRoot, "queue", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + id + ".json"), envelope);
+            Save(Path.Combine(agentRoot, "state", "machine.json"), envelope);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            logger.LogWarning(exception, "The collection could not be saved in full; the next beat saves a new one");
+        }
         await Exchange(token);
     }
 
