@@ -580,8 +580,7 @@ internal sealed class SupportWindow : Form
             var root = document.RootElement.GetProperty("data");
             foreach (var item in machineLabels)
             {
-                var text = root.TryGetProperty(item.Key, out var value) && value.ValueKind != JsonValueKind.Null ? value.ToString() : "Não disponível";
-                item.Value.Text = text;
+                item.Value.Text = root.TryGetProperty(item.Key, out var value) && value.ValueKind != JsonValueKind.Null ? value.ToString() : "Não disponível";
             }
             foreach (var item in connectivityLabels)
             {
